@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using Xunit;
 
@@ -8,7 +9,7 @@ namespace ConflictDesertStormVietHoa.Tests
         [Fact]
         public void NormalizeGameDirAcceptsTheFolderItsQuotedPathAndASubFolder()
         {
-            string game = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+            string game = ConsoleTests.NewDir();
             File.WriteAllText(Path.Combine(game, PatchEngine.EXE_NAME), "");
             string sub = Directory.CreateDirectory(Path.Combine(game, "sub")).FullName;
 
@@ -17,7 +18,49 @@ namespace ConflictDesertStormVietHoa.Tests
             Assert.Equal(game, PatchEngine.NormalizeGameDir(game));
             Assert.Equal(game, PatchEngine.NormalizeGameDir("  \"" + game + "\"  "));
             Assert.Equal(game, PatchEngine.NormalizeGameDir(sub));
-            Directory.Delete(game, true);
+        }
+
+        static Exception Install(string game, string vhpPath)
+        {
+            return Record.Exception(() => PatchEngine.ApplyPatch(game, null, vhpPath, p => { }, m => { }));
+        }
+
+        [Theory]
+        [InlineData(0, 1, "Sai định dạng header")]
+        [InlineData(8, 3, "Phiên bản gói dữ liệu không hỗ trợ: 2")]
+        [InlineData(12, 0xFF, "Kiểm tra toàn vẹn SHA-256 thất bại")]
+        public void ADamagedPackageStopsTheInstallBeforeAnyFileIsWritten(int offset, int xor, string message)
+        {
+            string game = ConsoleTests.MakeGame(), original = ConsoleTests.Snapshot(game);
+            byte[] vhp = File.ReadAllBytes(PatchEngine.FindPatchDataFile());
+            vhp[offset] ^= (byte)xor;
+            string bad = Path.Combine(ConsoleTests.NewDir(), "bad.vhp");
+            File.WriteAllBytes(bad, vhp);
+
+            Assert.Contains(message, Install(game, bad).Message);
+            Assert.Equal(original, ConsoleTests.Snapshot(game));
+            Assert.False(Directory.Exists(Path.Combine(game, PatchEngine.BACKUP_DIR_NAME)));
+        }
+
+        [Fact]
+        public void AMissingPackageIsNamed()
+        {
+            string game = ConsoleTests.MakeGame(), missing = Path.Combine(game, "none.vhp");
+            Assert.Contains(missing, Install(game, missing).Message);
+        }
+
+        [Theory]
+        [InlineData("mission3.dat", 4, "firstOff != 0x8000")]
+        [InlineData(PatchEngine.EXE_NAME, PatchEngine.EXPECTED_EXE_SIZE, "không khớp bản Steam chuẩn")]
+        public void AnArchiveOrExecutableOfAnotherLayoutStopsTheInstall(string file, int position, string message)
+        {
+            string game = ConsoleTests.MakeGame();
+            using (var f = File.OpenWrite(Path.Combine(game, file)))
+            {
+                f.Position = position;
+                f.WriteByte(1);
+            }
+            Assert.Contains(message, Install(game, PatchEngine.FindPatchDataFile()).Message);
         }
     }
 }
