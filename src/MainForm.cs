@@ -157,6 +157,8 @@ namespace ConflictDesertStormVietHoa
             lblStatusBadge.TextAlign = ContentAlignment.MiddleLeft;
             lblStatusBadge.Padding = new Padding(10, 0, 0, 0);
             lblStatusBadge.Font = new Font("Segoe UI", 9.5f, FontStyle.Bold);
+            // The badge text holds a literal "&", which a label would otherwise take as a mnemonic.
+            lblStatusBadge.UseMnemonic = false;
             this.Controls.Add(lblStatusBadge);
 
             // 4. Progress Bar
