@@ -29,7 +29,7 @@ namespace ConflictDesertStormVietHoa.Stubs
         public const uint FONT_PAGE_HASH = 0x1F0A7E01;
 
         /// <summary>Hash of an entry in every archive that the installer must leave as it is.</summary>
-        public const uint UNTOUCHED_HASH = 0x0BADC0DE;
+        private const uint UNTOUCHED_HASH = 0x0BADC0DE;
 
         private static int Main(string[] args)
         {
