@@ -517,6 +517,12 @@ namespace ConflictDesertStormVietHoa
             // Rebuilding from the backup makes repeated installs start from the same original
             // data. Without a backup, the already-patched files are read and rewritten in place.
             string inSrc = hasBk ? bkSrc : out_;
+            string exeSrc = Path.Combine(inSrc, EXE_NAME);
+            byte[] exeData = File.ReadAllBytes(exeSrc);
+            // The size check guards the fixed-offset write that follows; a file of any other size
+            // is rejected before any archive or the executable is touched.
+            if (exeData.Length != EXPECTED_EXE_SIZE) throw new InvalidDataException(string.Format("Kích thước DesertStorm.exe ({0} bytes) không khớp bản Steam chuẩn ({1} bytes)!", exeData.Length, EXPECTED_EXE_SIZE));
+
             progress(12);
 
             var newPngKeys = new HashSet<uint>();
@@ -583,14 +589,8 @@ namespace ConflictDesertStormVietHoa
                 progress(pPct);
             }
 
-            string exeSrc = Path.Combine(inSrc, EXE_NAME);
             string exeNorm = Path.Combine(out_, EXE_NAME);
             string exeTmp = exeNorm + ".viethoa_tmp";
-
-            byte[] exeData = File.ReadAllBytes(exeSrc);
-            // The size check guards the fixed-offset write that follows; a file of any other size
-            // is rejected before the executable is touched.
-            if (exeData.Length != EXPECTED_EXE_SIZE) throw new InvalidDataException(string.Format("Kích thước DesertStorm.exe ({0} bytes) không khớp bản Steam chuẩn ({1} bytes)!", exeData.Length, EXPECTED_EXE_SIZE));
 
             Buffer.BlockCopy(payload.ExeGlyphTables, 0, exeData, EXE_TABLE_SMALL_RAW, 1024);
 

@@ -49,18 +49,27 @@ namespace ConflictDesertStormVietHoa.Tests
             Assert.Contains(missing, Install(game, missing).Message);
         }
 
-        [Theory]
-        [InlineData("mission3.dat", 4, "firstOff != 0x8000")]
-        [InlineData(PatchEngine.EXE_NAME, PatchEngine.EXPECTED_EXE_SIZE, "không khớp bản Steam chuẩn")]
-        public void AnArchiveOrExecutableOfAnotherLayoutStopsTheInstall(string file, int position, string message)
+        [Fact]
+        public void AnArchiveOfAnotherLayoutStopsTheInstall()
         {
             string game = ConsoleTests.MakeGame();
-            using (var f = File.OpenWrite(Path.Combine(game, file)))
+            using (var f = File.OpenWrite(Path.Combine(game, "mission3.dat")))
             {
-                f.Position = position;
+                f.Position = 4;
                 f.WriteByte(1);
             }
-            Assert.Contains(message, Install(game, PatchEngine.FindPatchDataFile()).Message);
+            Assert.Contains("firstOff != 0x8000", Install(game, PatchEngine.FindPatchDataFile()).Message);
+        }
+
+        [Fact]
+        public void AnExecutableOfAnotherSizeStopsTheInstallBeforeAnyArchiveIsRewritten()
+        {
+            string game = ConsoleTests.MakeGame();
+            File.AppendAllText(Path.Combine(game, PatchEngine.EXE_NAME), "x");
+            string original = ConsoleTests.Snapshot(game);
+
+            Assert.Contains("không khớp bản Steam chuẩn", Install(game, PatchEngine.FindPatchDataFile()).Message);
+            Assert.Equal(original, ConsoleTests.Snapshot(game));
         }
     }
 }
