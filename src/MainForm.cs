@@ -387,13 +387,13 @@ namespace ConflictDesertStormVietHoa
         /// </summary>
         private void BtnBrowse_Click(object sender, EventArgs e)
         {
-            using (OpenFileDialog fbd = new OpenFileDialog())
+            using (OpenFileDialog ofd = new OpenFileDialog())
             {
-                fbd.Title = "Chọn file DesertStorm.exe trong thư mục cài game";
-                fbd.Filter = "Conflict: Desert Storm (DesertStorm.exe)|DesertStorm.exe|Tất cả file (*.exe)|*.exe";
-                if (fbd.ShowDialog(this) == DialogResult.OK)
+                ofd.Title = "Chọn file DesertStorm.exe trong thư mục cài game";
+                ofd.Filter = "Conflict: Desert Storm (DesertStorm.exe)|DesertStorm.exe|Tất cả file (*.exe)|*.exe";
+                if (ofd.ShowDialog(this) == DialogResult.OK)
                 {
-                    string dir = Path.GetDirectoryName(fbd.FileName);
+                    string dir = Path.GetDirectoryName(ofd.FileName);
                     // If NormalizeGameDir returns null, the raw directory is still shown, so the
                     // state check can report it as an invalid folder. The assignment triggers
                     // RefreshStateUI through TextChanged.

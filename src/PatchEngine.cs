@@ -481,30 +481,30 @@ namespace ConflictDesertStormVietHoa
         /// </summary>
         public static void ApplyPatch(string gameDir, string customBackupSourceDir, string vhpPath, Action<int> progress, Action<string> log)
         {
-            string out_ = customBackupSourceDir != null ? gameDir : NormalizeGameDir(gameDir);
-            if (out_ == null) throw new DirectoryNotFoundException("Thư mục game không hợp lệ: " + gameDir);
+            string outDir = customBackupSourceDir != null ? gameDir : NormalizeGameDir(gameDir);
+            if (outDir == null) throw new DirectoryNotFoundException("Thư mục game không hợp lệ: " + gameDir);
 
             progress(3);
             PatchPayload payload = LoadPayload(vhpPath, log);
 
-            string bkSrc = customBackupSourceDir ?? ResolveBackupDir(out_);
+            string bkSrc = customBackupSourceDir ?? ResolveBackupDir(outDir);
             bool hasBk = Directory.Exists(bkSrc) && File.Exists(Path.Combine(bkSrc, EXE_NAME)) && File.Exists(Path.Combine(bkSrc, "catalog.dat"));
 
             // A fresh backup is taken only while the executable still looks English. File.Copy
             // without overwrite throws if a backup file already exists rather than replacing it.
             if (!hasBk)
             {
-                bool cur = IsExeVietnamese(Path.Combine(out_, EXE_NAME));
+                bool cur = IsExeVietnamese(Path.Combine(outDir, EXE_NAME));
                 if (!cur)
                 {
-                    bkSrc = Path.Combine(out_, BACKUP_DIR_NAME);
+                    bkSrc = Path.Combine(outDir, BACKUP_DIR_NAME);
                     Directory.CreateDirectory(bkSrc);
                     log("Đang sao lưu 20 file gốc vào thư mục VietHoa_Backup_Goc...");
-                    File.Copy(Path.Combine(out_, EXE_NAME), Path.Combine(bkSrc, EXE_NAME), false);
+                    File.Copy(Path.Combine(outDir, EXE_NAME), Path.Combine(bkSrc, EXE_NAME), false);
                     for (int i = 0; i < DAT_TARGETS.Length; i++)
                     {
                         string fn = DAT_TARGETS[i].Key;
-                        File.Copy(Path.Combine(out_, fn), Path.Combine(bkSrc, fn), false);
+                        File.Copy(Path.Combine(outDir, fn), Path.Combine(bkSrc, fn), false);
                     }
                     hasBk = true;
                 }
@@ -516,7 +516,7 @@ namespace ConflictDesertStormVietHoa
 
             // Rebuilding from the backup makes repeated installs start from the same original
             // data. Without a backup, the already-patched files are read and rewritten in place.
-            string inSrc = hasBk ? bkSrc : out_;
+            string inSrc = hasBk ? bkSrc : outDir;
             string exeSrc = Path.Combine(inSrc, EXE_NAME);
             byte[] exeData = File.ReadAllBytes(exeSrc);
             // The size check guards the fixed-offset write that follows; a file of any other size
@@ -534,7 +534,7 @@ namespace ConflictDesertStormVietHoa
                 var targetHashes = new HashSet<uint>(DAT_TARGETS[i].Value);
 
                 string srcPath = Path.Combine(inSrc, fn);
-                string normPath = Path.Combine(out_, fn);
+                string normPath = Path.Combine(outDir, fn);
                 string tmpPath = normPath + ".viethoa_tmp";
 
                 byte[] origData = File.ReadAllBytes(srcPath);
@@ -589,7 +589,7 @@ namespace ConflictDesertStormVietHoa
                 progress(pPct);
             }
 
-            string exeNorm = Path.Combine(out_, EXE_NAME);
+            string exeNorm = Path.Combine(outDir, EXE_NAME);
             string exeTmp = exeNorm + ".viethoa_tmp";
 
             Buffer.BlockCopy(payload.ExeGlyphTables, 0, exeData, EXE_TABLE_SMALL_RAW, 1024);
@@ -609,17 +609,17 @@ namespace ConflictDesertStormVietHoa
         /// </summary>
         public static void RestoreOriginalEnglish(string gameDir, Action<int> progress, Action<string> log)
         {
-            string out_ = NormalizeGameDir(gameDir);
-            if (out_ == null) throw new DirectoryNotFoundException("Thư mục game không hợp lệ.");
+            string outDir = NormalizeGameDir(gameDir);
+            if (outDir == null) throw new DirectoryNotFoundException("Thư mục game không hợp lệ.");
 
-            string bk = ResolveBackupDir(out_);
+            string bk = ResolveBackupDir(outDir);
             if (!Directory.Exists(bk) || !File.Exists(Path.Combine(bk, EXE_NAME)))
             {
                 throw new FileNotFoundException("Không tìm thấy thư mục sao lưu gốc. Bạn có thể dùng 'Verify integrity of game files' trên Steam để tải lại bản gốc.");
             }
 
             log("Đang khôi phục 20 file Tiếng Anh nguyên bản từ bản sao lưu...");
-            File.Copy(Path.Combine(bk, EXE_NAME), Path.Combine(out_, EXE_NAME), true);
+            File.Copy(Path.Combine(bk, EXE_NAME), Path.Combine(outDir, EXE_NAME), true);
 
             for (int i = 0; i < DAT_TARGETS.Length; i++)
             {
@@ -627,7 +627,7 @@ namespace ConflictDesertStormVietHoa
                 string src = Path.Combine(bk, fn);
                 if (File.Exists(src))
                 {
-                    File.Copy(src, Path.Combine(out_, fn), true);
+                    File.Copy(src, Path.Combine(outDir, fn), true);
                 }
                 progress(10 + ((i + 1) * 90 / DAT_TARGETS.Length));
             }
