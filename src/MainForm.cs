@@ -524,7 +524,7 @@ namespace ConflictDesertStormVietHoa
             string gameDir = PatchEngine.NormalizeGameDir(txtGameDir.Text);
             if (gameDir == null) return;
 
-            string exePath = Path.Combine(gameDir, "DesertStorm.exe");
+            string exePath = Path.Combine(gameDir, PatchEngine.EXE_NAME);
             if (File.Exists(exePath))
             {
                 try

@@ -411,7 +411,7 @@ namespace ConflictDesertStormVietHoa
         private static List<KeyValuePair<uint, byte[]>> ParseDat(byte[] data)
         {
             uint firstOff = BitConverter.ToUInt32(data, 4);
-            if (firstOff != 0x8000) throw new InvalidDataException("Định dạng file .dat không hợp lệ (firstOff != 0x8000).");
+            if (firstOff != DAT_TOC_SIZE) throw new InvalidDataException("Định dạng file .dat không hợp lệ (firstOff != 0x8000).");
 
             var list = new List<KeyValuePair<uint, byte[]>>();
             for (int i = 0; i + 12 <= DAT_TOC_TAIL_OFFSET; i += 12)
@@ -443,7 +443,7 @@ namespace ConflictDesertStormVietHoa
             for (int i = 0; i < entries.Count; i++) totalBlobSz += entries[i].Value.Length;
 
             byte[] o = new byte[DAT_TOC_SIZE + totalBlobSz];
-            uint cpos = 0x8000;
+            uint cpos = DAT_TOC_SIZE;
 
             for (int i = 0; i < entries.Count; i++)
             {
