@@ -56,7 +56,7 @@ namespace ConflictDesertStormVietHoa
 
             // If the icon cannot be read from the running executable, the empty catch leaves the
             // default form icon in place.
-            try { this.Icon = Icon.ExtractAssociatedIcon(System.Windows.Forms.Application.ExecutablePath); } catch { }
+            try { this.Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
             BuildUI();
             InitDetection();
         }
@@ -252,7 +252,7 @@ namespace ConflictDesertStormVietHoa
                 // The URL is stored as LinkData on each link. A click hands it to the shell to
                 // open, and any launch failure is ignored.
                 string dest = ev.Link.LinkData as string;
-                if (!string.IsNullOrEmpty(dest)) { try { System.Diagnostics.Process.Start(dest); } catch { } }
+                if (!string.IsNullOrEmpty(dest)) { try { Process.Start(dest); } catch { } }
             };
             this.Controls.Add(lnkFooter);
         }

@@ -494,8 +494,7 @@ namespace ConflictDesertStormVietHoa
             // without overwrite throws if a backup file already exists rather than replacing it.
             if (!hasBk)
             {
-                bool cur = IsExeVietnamese(Path.Combine(outDir, EXE_NAME));
-                if (!cur)
+                if (!IsExeVietnamese(Path.Combine(outDir, EXE_NAME)))
                 {
                     bkSrc = Path.Combine(outDir, BACKUP_DIR_NAME);
                     Directory.CreateDirectory(bkSrc);
@@ -544,8 +543,7 @@ namespace ConflictDesertStormVietHoa
 
                 for (int j = 0; j < entries.Count; j++)
                 {
-                    var pair = entries[j];
-                    uint h = pair.Key;
+                    uint h = entries[j].Key;
                     byte[] blob = entries[j].Value;
 
                     // The font image is swapped only when both the hash and the "imgf" signature
@@ -585,8 +583,7 @@ namespace ConflictDesertStormVietHoa
 
                 // Spreads archive progress from 15 to 93. For the first of 19 archives this gives
                 // 15 + 78/19 = 19, and the last gives 15 + 78 = 93.
-                int pPct = 15 + ((i + 1) * 78 / DAT_TARGETS.Length);
-                progress(pPct);
+                progress(15 + ((i + 1) * 78 / DAT_TARGETS.Length));
             }
 
             string exeNorm = Path.Combine(outDir, EXE_NAME);
