@@ -67,7 +67,7 @@ namespace ConflictDesertStormVietHoa
         /// </summary>
         private void BuildUI()
         {
-            // 1. Header Panel
+            // Header Panel
             Panel header = new Panel();
             header.Dock = DockStyle.Top;
             header.Height = 92;
@@ -117,7 +117,7 @@ namespace ConflictDesertStormVietHoa
             };
             this.Controls.Add(header);
 
-            // 2. Target Folder Section
+            // Target Folder Section
             Label lblPath = new Label();
             lblPath.Text = "Thư mục cài đặt game Conflict: Desert Storm:";
             lblPath.Location = new Point(24, 108);
@@ -150,7 +150,7 @@ namespace ConflictDesertStormVietHoa
             btnBrowse.Click += BtnBrowse_Click;
             this.Controls.Add(btnBrowse);
 
-            // 3. Status Badge
+            // Status Badge
             lblStatusBadge = new Label();
             lblStatusBadge.Location = new Point(24, 172);
             lblStatusBadge.Size = new Size(646, 32);
@@ -161,7 +161,7 @@ namespace ConflictDesertStormVietHoa
             lblStatusBadge.UseMnemonic = false;
             this.Controls.Add(lblStatusBadge);
 
-            // 4. Progress Bar
+            // Progress Bar
             progressBar = new ProgressBar();
             progressBar.Location = new Point(24, 214);
             progressBar.Size = new Size(646, 18);
@@ -171,7 +171,7 @@ namespace ConflictDesertStormVietHoa
             progressBar.Maximum = 100;
             this.Controls.Add(progressBar);
 
-            // 5. Installation Log
+            // Installation Log
             txtLog = new TextBox();
             txtLog.Location = new Point(24, 242);
             txtLog.Size = new Size(646, 158);
@@ -185,7 +185,7 @@ namespace ConflictDesertStormVietHoa
             txtLog.Font = new Font("Consolas", 9.2f);
             this.Controls.Add(txtLog);
 
-            // 6. Action Buttons
+            // Action Buttons
             btnInstall = new Button();
             btnInstall.Text = "CÀI ĐẶT VIỆT HOÁ";
             btnInstall.Location = new Point(24, 416);
@@ -225,7 +225,7 @@ namespace ConflictDesertStormVietHoa
             btnLaunchGame.Click += BtnLaunchGame_Click;
             this.Controls.Add(btnLaunchGame);
 
-            // 7. Footer links
+            // Footer links
             LinkLabel lnkFooter = new LinkLabel();
             lnkFooter.Text = "Thư viện Việt hoá: thuvien.gallalia.cc   |   Xưởng Việt Hoá: viethoa.gallalia.cc   |   GitHub";
             lnkFooter.Location = new Point(24, 474);
